@@ -1,0 +1,8 @@
+namespace LanteZo
+{
+    public enum UpdateTarget : int
+    {
+        Client,
+        Server
+    }
+}
