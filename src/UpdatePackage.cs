@@ -151,6 +151,9 @@ namespace LanteZo
             if (_path.EndsWith("\\"))
                 _path = _path.Substring(0, _path.Length - 1);
 
+            // Создаём папку, если её удалили после неудачной загрузки
+            Directory.CreateDirectory(_path);
+
             // Удаляем все файлы в папке
             string[] files = Directory.GetFiles(_path);
             for (int i = 0; i < files.Length; i++)
