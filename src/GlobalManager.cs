@@ -1,5 +1,6 @@
 using System.IO;
 using System.Reflection;
+using System.Configuration;
 
 namespace LanteZo
 {
@@ -26,11 +27,11 @@ namespace LanteZo
 		}
 		public string ServerUpdatesUrl
 		{
-			get { return serverUpdatesUrl; }
+			get { return ConfigurationManager.AppSettings["ServerUpdatesUrl"] ?? serverUpdatesUrl; }
 		}
 		public string ClientUpdatesUrl
 		{
-			get { return clientUpdatesUrl; }
+			get { return ConfigurationManager.AppSettings["ClientUpdatesUrl"] ?? clientUpdatesUrl; }
 		}
 		public static GlobalManager GetInstance()
 		{
