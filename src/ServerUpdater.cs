@@ -87,6 +87,10 @@ namespace LanteZo
 						Debug.GetInstance().AddMessage("ServerUpdater: cannot stop SELLEROService: " + ex.ToString());
 					}
 				}
+				else if (service.Status == ServiceControllerStatus.Stopped)
+				{
+					allFilesCopied = true;
+				}
 
 				if (allFilesCopied)
 				{
@@ -160,8 +164,15 @@ namespace LanteZo
 					if (allFilesCopied)
 					{
 						Debug.GetInstance().AddMessage("ServerUpdater: all files copied, copying PackageInfo file...");
-						File.Copy(GlobalManager.GetInstance().ServerUpdatesFolder + UpdatePackage.FileName, serviceDir + UpdatePackage.FileName, true);
-						Debug.GetInstance().AddMessage("ServerUpdater: file copied.");
+						try
+						{
+							File.Copy(GlobalManager.GetInstance().ServerUpdatesFolder + UpdatePackage.FileName, serviceDir + UpdatePackage.FileName, true);
+							Debug.GetInstance().AddMessage("ServerUpdater: file copied.");
+						}
+						catch (System.Exception ex)
+						{
+							Debug.GetInstance().AddMessage("ServerUpdater: failed to copy PackageInfo file: " + ex.ToString());
+						}
 					}
 					else
 					{

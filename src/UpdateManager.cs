@@ -25,8 +25,8 @@ namespace LanteZo
 				+ ", local version=" + _localVersion.Version.ToString()
 				+ ", offered version=" + _offeredUpdate.Version.ToString());
 
-			// Обновляемся, если локальной версии нет или предложенная версия новее
-			if ((_offeredUpdate.LoadedCorrectly && _localVersion.LoadedCorrectly && _localVersion.Version < _offeredUpdate.Version) || !_localVersion.LoadedCorrectly)
+			// Обновляемся, если предложенное обновление загрузилось и локальной версии нет или предложенная версия новее
+			if (_offeredUpdate.LoadedCorrectly && (!_localVersion.LoadedCorrectly || _localVersion.Version < _offeredUpdate.Version))
 			{
 				Debug.GetInstance().AddMessage("UpdateManager: will return true");
 				return true;

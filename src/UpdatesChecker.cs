@@ -127,6 +127,7 @@ namespace LanteZo
 					Debug.GetInstance().AddMessage("UpdatesChecker.CheckAndDownloadUpdate: do not need to download (offered version is not newer)");
 				}
 			}
+			client.Dispose();
 
 			Debug.GetInstance().AddMessage("UpdatesChecker.CheckAndDownloadUpdate: completed.");
 		}

@@ -65,14 +65,16 @@ namespace LanteZo.Tests
 		}
 
 		[Theory]
-		[InlineData(3, true, true)]
-		[InlineData(2, true, false)]
-		[InlineData(1, false, true)]
-		public void OfferedUpdateIsNeededWhenNewerOrWithNoLocalPackage(int _offeredVersion, bool _localLoaded, bool _needed)
+		[InlineData(3, true, true, true)]
+		[InlineData(2, true, true, false)]
+		[InlineData(1, false, true, true)]
+		[InlineData(3, false, false, false)]
+		public void OfferedUpdateIsNeededWhenItLoadedAndIsNewerOrThereIsNoLocalPackage(int _offeredVersion, bool _localLoaded, bool _offeredLoaded, bool _needed)
 		{
 			UpdatePackage local = TestHelper.MakePackage(UpdateTarget.Client, 2);
 			local.LoadedCorrectly = _localLoaded;
 			UpdatePackage offered = TestHelper.MakePackage(UpdateTarget.Client, _offeredVersion);
+			offered.LoadedCorrectly = _offeredLoaded;
 
 			Assert.Equal(_needed, UpdateManager.CheckUpdateRequirement(offered, local));
 		}
