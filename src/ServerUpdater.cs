@@ -200,18 +200,15 @@ namespace LanteZo
 				if (serviceStarted)
 				{
 					Debug.GetInstance().AddMessage("ServerUpdater: trying to start MonSELLEROService...");
-					bool serviceStartedCorrectly = false;
 					try
 					{
 						TimeSpan timeout = TimeSpan.FromMilliseconds(40000);
 						service.Start(); 
 						service.WaitForStatus(ServiceControllerStatus.Running, timeout);
-						serviceStartedCorrectly = true;
 						Debug.GetInstance().AddMessage("ServerUpdater: MonSELLEROService started.");
 					}
 					catch (System.Exception ex)
 					{
-						serviceStartedCorrectly = false;
 						Debug.GetInstance().AddMessage("ServerUpdater: failed to start MonSELLEROService: " + ex.ToString());
 					}
 				}

@@ -158,8 +158,7 @@ namespace LanteZo
             string[] files = Directory.GetFiles(_path);
             for (int i = 0; i < files.Length; i++)
             {
-                string filename = files[i];
-                File.Delete(filename);
+                File.Delete(files[i]);
             }
 
             // Создаём xml
