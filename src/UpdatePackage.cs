@@ -163,8 +163,8 @@ namespace LanteZo
 
             // Создаём xml
             XmlDocument doc = new XmlDocument();
-            XmlElement con = doc.CreateElement("UpdatePackage");
-            doc.AppendChild(con);
+            XmlElement root = doc.CreateElement("UpdatePackage");
+            doc.AppendChild(root);
 
             // Добавляем элементы в xml
             AddXmlElement("UpdateTarget", target.ToString(), doc);

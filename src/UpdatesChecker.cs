@@ -106,9 +106,9 @@ namespace LanteZo
 					}
 
 					// Check integrity
-					UpdatePackage packageI = new UpdatePackage();
-					packageI.LoadFromDisk(GlobalManager.GetInstance().GetLocalPath(_target), true);
-					if (errorHappened || !packageI.LoadedCorrectly)
+					UpdatePackage downloadedPackage = new UpdatePackage();
+					downloadedPackage.LoadFromDisk(GlobalManager.GetInstance().GetLocalPath(_target), true);
+					if (errorHappened || !downloadedPackage.LoadedCorrectly)
 					{
 						try 
 						{
