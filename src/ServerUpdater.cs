@@ -160,7 +160,7 @@ namespace LanteZo
 						}
 					}
 
-					// PackageInfo.xml
+					// UpdateInfo.xml
 					if (allFilesCopied)
 					{
 						Debug.GetInstance().AddMessage("ServerUpdater: all files copied, copying PackageInfo file...");

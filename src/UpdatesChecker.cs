@@ -63,7 +63,7 @@ namespace LanteZo
 			{
 				UpdatePackage loadedTempInf = new UpdatePackage();
 				loadedTempInf.LoadFromDisk(localTempInfoPath, false); // в temp загружен основной файл 
-												// (в ...\Updates\Client\temp\PackageInfo.xml)
+												// (в ...\Updates\Client\temp\UpdateInfo.xml)
 				
 				// Update local
 				if (loadedTempInf.Target == _target && LanteZo.UpdateManager.CheckUpdateRequirement(loadedTempInf))
@@ -93,7 +93,7 @@ namespace LanteZo
 					if (!errorHappened)
 					{
 						Debug.GetInstance().AddMessage("UpdatesChecker.CheckAndDownloadUpdate: trying to copy info xml file from temp to real dir");
-						// copy local info xml file (PackageInfo.xml) из ...\Updates\Client\temp\PackageInfo.xml >>> ...\Updates\Client\PackageInfo.xml
+						// copy local info xml file (UpdateInfo.xml) из ...\Updates\Client\temp\UpdateInfo.xml >>> ...\Updates\Client\UpdateInfo.xml
 						try 
 						{
 							File.Copy(localTempInfoPath, localInfoPath, true);
